@@ -48,6 +48,11 @@ public sealed class HarvestTicket
     public HarvestTicket Clone() => (HarvestTicket)MemberwiseClone();
 }
 
+/// <summary>
+/// A ticket is Reserved when created and Delivered once its fish were granted.
+/// </summary>
+public enum HarvestStatus { Reserved, Delivered }
+
 public sealed class HarvestResult
 {
     public bool Ok;
@@ -68,6 +73,23 @@ public sealed class PondRules
     public int MinimumAdultBreeders = 2;
     public int MaxHarvestPerRequest = 100;
     public int MaxPondAdultsPerSpecies = 500;
+}
+
+/// <summary>
+/// The pond's one transaction: loads the pond by id, runs the body and commits its changes as one unit.
+/// </summary>
+public interface IPondStore
+{
+    HarvestResult Execute(string pondId, Func<PondState, HarvestResult> body);
+}
+
+/// <summary>
+/// GrantExactlyOnce grants at most once per grant key; false means nothing was granted.
+/// </summary>
+public interface IAuthoritativeInventory
+{
+    bool CanAccept(string playerId, string itemId, int count);
+    bool GrantExactlyOnce(string playerId, string itemId, int count, string grantKey);
 }
 
 public sealed class PondService
