@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using BepInEx;
 using BepInEx.Configuration;
@@ -242,6 +244,165 @@ namespace Tallavia.FishFarming.Valheim
         private string registryPondId;
         private bool registryLoaded;
         private Vector2 contentScroll;
+        private static readonly string[] NetworkFishPrefabs = { "Fish1", "Fish2", "Fish3", "Fish4", "Fish5", "Fish6", "Fish7", "Fish8", "Fish9", "Fish10", "Fish11", "Fish12", "Fish4_cave" };
+        private readonly PondEngine engine = new PondEngine();
+        private Rect window = new Rect(12f, 12f, 1080f, 740f);
+        private string status = "Waiting for pond state...";
+        private string snapshot = "";
+        private string zoneInfo = "";
+        private string observed = "";
+        private string registeredSummary = "";
+        private string registrationStatus = "";
+        private string breedingStatus = "";
+        private string offspringStatus = "";
+        private string feedStatus = "";
+        private string resetStatus = "";
+        private string diagnosticStatus = "";
+        private string remoteZoneStatus = "Mark polygon corners by walking along the shore.";
+        private string zonePersistenceStatus = "World zone not loaded.";
+        private readonly string simulationMessage = "";
+        private string resetBackupDirectory = "";
+        private string lastReleasedSpecies = "";
+        private string lastPopulationSignature = "";
+        private string lastZoneSignature = "";
+        private string lastContainmentZoneSignature = "";
+        private string lastBoundaryVisualShape = "";
+        private float lastAccessDeniedNotice;
+        private float lastReserveNotice;
+        private float localResetExpiresAt;
+        private float lastSnapshotReceivedAt = -1f;
+        private float snapshotRequestSentAt = -1f;
+        private int lastSectorQueryFrame = -1;
+        private int lastNotifiedFood = -1;
+        private int hudFeed = -1;
+        private int hudFeedCapacity = -1;
+        private int hudPondCapacity = -1;
+        private int hudSecondsToCycle = -1;
+        private Fish[] cachedFishList = new Fish[0];
+        private FishingFloat[] cachedFishingFloats = new FishingFloat[0];
+        private ItemDrop[] cachedVisualFeed = new ItemDrop[0];
+        private readonly List<Vector2> pondVertices = new List<Vector2>();
+        private readonly List<Vector2> hudVertices = new List<Vector2>();
+        private readonly List<ZDO> networkZdos = new List<ZDO>();
+        private readonly List<ZDO> pendingSectorZdos = new List<ZDO>();
+        private readonly List<ZDO> pondSectorScratch = new List<ZDO>();
+        private readonly List<ZDO> pondSectorZdos = new List<ZDO>();
+        private readonly Dictionary<int, List<ZDO>> pondSectorPrefabs = new Dictionary<int, List<ZDO>>();
+        private readonly HashSet<int> pondWantedPrefabs = new HashSet<int>();
+        private readonly HashSet<int> inspectedLocalCastFloats = new HashSet<int>();
+        private readonly List<ZDOID> resetDeleteTargets = new List<ZDOID>();
+        private readonly Queue<string> pendingPondMessages = new Queue<string>();
+        private readonly HashSet<string> activatedBreeders = new HashSet<string>(StringComparer.Ordinal);
+        private readonly HashSet<string> containmentSeen = new HashSet<string>(StringComparer.Ordinal);
+        private readonly HashSet<string> creditedDropIds = new HashSet<string>(StringComparer.Ordinal);
+        private readonly HashSet<string> ownedSeenPreviously = new HashSet<string>(StringComparer.Ordinal);
+        private readonly HashSet<string> hudActiveBreederSpecies = new HashSet<string>(StringComparer.Ordinal);
+        private readonly HashSet<string> hudBreedingSpecies = new HashSet<string>(StringComparer.Ordinal);
+        private readonly Dictionary<string, string> registeredFish = new Dictionary<string, string>(StringComparer.Ordinal);
+        private readonly Dictionary<string, string> presentRegisteredFish = new Dictionary<string, string>(StringComparer.Ordinal);
+        private readonly Dictionary<string, string> presentUnregisteredFish = new Dictionary<string, string>(StringComparer.Ordinal);
+        private readonly Dictionary<string, string> lastStablePresentFish = new Dictionary<string, string>(StringComparer.Ordinal);
+        private readonly Dictionary<string, string> hudGrowthStages = new Dictionary<string, string>(StringComparer.Ordinal);
+        private readonly Dictionary<string, int> physicalCounts = new Dictionary<string, int>(StringComparer.Ordinal);
+        private readonly Dictionary<string, int> permittedCounts = new Dictionary<string, int>(StringComparer.Ordinal);
+        private readonly Dictionary<string, int> hudCounts = new Dictionary<string, int>(StringComparer.Ordinal);
+        private readonly Dictionary<string, int> hudRegisteredBreederCounts = new Dictionary<string, int>(StringComparer.Ordinal);
+        private readonly Dictionary<string, int> lastNotifiedCounts = new Dictionary<string, int>(StringComparer.Ordinal);
+        private readonly Dictionary<string, int> changePendingCounts = new Dictionary<string, int>(StringComparer.Ordinal);
+        private readonly Dictionary<string, int> speciesSpaceQuotas = new Dictionary<string, int>(StringComparer.Ordinal);
+        private readonly Dictionary<string, int> observedFishQuality = new Dictionary<string, int>(StringComparer.Ordinal);
+        private readonly Dictionary<string, int> missingFishScans = new Dictionary<string, int>(StringComparer.Ordinal);
+        private readonly Dictionary<string, int> fishStackOriginal = new Dictionary<string, int>(StringComparer.Ordinal);
+        private readonly Dictionary<string, int> fishStackAttempts = new Dictionary<string, int>(StringComparer.Ordinal);
+        private readonly Dictionary<string, float> fishStackFirstSeen = new Dictionary<string, float>(StringComparer.Ordinal);
+        private readonly Dictionary<string, float> feedDropFirstSeen = new Dictionary<string, float>(StringComparer.Ordinal);
+        private readonly Dictionary<string, float> changePendingSince = new Dictionary<string, float>(StringComparer.Ordinal);
+        private readonly Dictionary<string, float> clientCatchPermits = new Dictionary<string, float>(StringComparer.Ordinal);
+        private readonly Dictionary<string, float> pendingCatchRequests = new Dictionary<string, float>(StringComparer.Ordinal);
+        private readonly Dictionary<string, float> strandedFishSince = new Dictionary<string, float>(StringComparer.Ordinal);
+        private readonly Dictionary<string, float> remoteFeedOwnershipAttempts = new Dictionary<string, float>(StringComparer.Ordinal);
+        private readonly Dictionary<string, bool> pendingCatchFromRod = new Dictionary<string, bool>(StringComparer.Ordinal);
+        private readonly Dictionary<string, Vector3> lastSafeFishPositions = new Dictionary<string, Vector3>(StringComparer.Ordinal);
+        private readonly Dictionary<string, List<double>> recentPhysicalReleases = new Dictionary<string, List<double>>(StringComparer.Ordinal);
+        private readonly Dictionary<string, CatchLease> catchLeases = new Dictionary<string, CatchLease>(StringComparer.Ordinal);
+        private readonly Dictionary<long, float> nextAdminEdit = new Dictionary<long, float>();
+        private readonly Dictionary<long, float> nextSnapshotReply = new Dictionary<long, float>();
+        private readonly Dictionary<long, float> pendingResetConfirmations = new Dictionary<long, float>();
+
+        /// <summary>
+        /// A fish's catch lease; a class, so a renewal through TryGetValue changes the stored lease.
+        /// </summary>
+        private sealed class CatchLease
+        {
+            public long Peer;
+            public string Species;
+            public float ExpiresAt;
+        }
+
+        /// <summary>
+        /// Reads the pond saved at savePath. No file gives a new pond under the configured PondId;
+        /// a file that cannot be read gives null, so the pond stays uninitialised.
+        /// </summary>
+        private PondPopulation LoadState()
+        {
+            PondPopulation pond = new PondPopulation { PondId = pondId.Value };
+            if (!File.Exists(savePath)) return pond;
+            try
+            {
+                CultureInfo inv = CultureInfo.InvariantCulture;
+                foreach (string line in File.ReadAllLines(savePath))
+                {
+                    string[] p = line.Split('|');
+                    switch (p[0])
+                    {
+                        case "POND": pond.PondId = line.Substring(5); break;
+                        case "CAPACITY": pond.Capacity = int.Parse(p[1], inv); break;
+                        case "REVISION": pond.Revision = long.Parse(p[1], inv); break;
+                        case "SIMULATED": pond.LastSimulatedUtcTicks = long.Parse(p[1], inv); break;
+                        case "WORLDSECONDS": pond.LastWorldSeconds = double.Parse(p[1], inv); break;
+                        case "FEED": pond.Feed = int.Parse(p[1], inv); break;
+                        case "BALANCED": pond.BalancedModelInitialized = bool.Parse(p[1]); break;
+                        case "SPECIES": pond.Species[p[1]] = new SpeciesStock { SpeciesId = p[1], Eggs = int.Parse(p[2], inv), Fry = int.Parse(p[3], inv), Juveniles = int.Parse(p[4], inv), Adults = int.Parse(p[5], inv) }; break;
+                        case "SPAWN": pond.SpawnProgressDays[p[1]] = double.Parse(p[2], inv); break;
+                        case "COHORT":
+                            if (!pond.OffspringCohorts.TryGetValue(p[1], out List<FishCohort> cohorts)) pond.OffspringCohorts[p[1]] = cohorts = new List<FishCohort>();
+                            cohorts.Add(new FishCohort(int.Parse(p[2], inv), double.Parse(p[3], inv), int.Parse(p[4], inv))); break;
+                        case "MATURE":
+                            if (!pond.MatureOffspringQualities.TryGetValue(p[1], out List<int> qualities)) pond.MatureOffspringQualities[p[1]] = qualities = new List<int>();
+                            qualities.Add(int.Parse(p[2], inv)); break;
+                    }
+                }
+                return pond;
+            }
+            catch (Exception ex)
+            {
+                Logger.LogError("Pond state read failed; pond not initialised: " + ex);
+                return null;
+            }
+        }
+
+        private void SaveState()
+        {
+            PondPopulation pond = serverPond;
+            CultureInfo inv = CultureInfo.InvariantCulture;
+            List<string> lines = new List<string> { "POND|" + pond.PondId, "CAPACITY|" + pond.Capacity.ToString(inv), "REVISION|" + pond.Revision.ToString(inv), "SIMULATED|" + pond.LastSimulatedUtcTicks.ToString(inv), "WORLDSECONDS|" + pond.LastWorldSeconds.ToString("R", inv), "FEED|" + pond.Feed.ToString(inv), "BALANCED|" + pond.BalancedModelInitialized.ToString() };
+            foreach (SpeciesStock stock in pond.Species.Values) lines.Add("SPECIES|" + stock.SpeciesId + "|" + stock.Eggs.ToString(inv) + "|" + stock.Fry.ToString(inv) + "|" + stock.Juveniles.ToString(inv) + "|" + stock.Adults.ToString(inv));
+            foreach (KeyValuePair<string, double> spawn in pond.SpawnProgressDays) lines.Add("SPAWN|" + spawn.Key + "|" + spawn.Value.ToString("R", inv));
+            foreach (KeyValuePair<string, List<FishCohort>> species in pond.OffspringCohorts)
+                foreach (FishCohort cohort in species.Value) lines.Add("COHORT|" + species.Key + "|" + cohort.Count.ToString(inv) + "|" + cohort.AgeDays.ToString("R", inv) + "|" + cohort.Quality.ToString(inv));
+            foreach (KeyValuePair<string, List<int>> species in pond.MatureOffspringQualities)
+                foreach (int quality in species.Value) lines.Add("MATURE|" + species.Key + "|" + quality.ToString(inv));
+            try
+            {
+                File.WriteAllLines(savePath + ".tmp", lines.ToArray());
+                if (File.Exists(savePath)) File.Replace(savePath + ".tmp", savePath, savePath + ".bak");
+                else File.Move(savePath + ".tmp", savePath);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogError("Could not save pond state: " + ex);
+            }
+        }
 
         private void Awake()
         {
