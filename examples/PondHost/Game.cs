@@ -53,6 +53,8 @@ namespace PondHost
                 go.AddComponent<Rigidbody>();
             }
             Prefab(prefabs, "BarleyFlour").AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "BarleyFlour";
+            // Items lying in the world have a body (the feed the plug-in clones from it floats through it).
+            ZNetScene.instance.GetPrefab("BarleyFlour").AddComponent<Rigidbody>();
             Prefab(prefabs, "piece_chest_wood");
             if (!dedicated) new GameObject("Player").AddComponent<Player>();
             // BepInEx's part: the plug-in type carrying [BepInPlugin], added to a new GameObject.
@@ -145,6 +147,8 @@ namespace PondHost
                     return string.Join("\n", Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Where(v => v.IsValid()).Select(Describe));
                 case "cast":
                 {
+                    // A new cast takes the previous float out of the water.
+                    if (cast != null) ZNetScene.instance.Destroy(cast.gameObject);
                     GameObject go = new GameObject("FishingFloat");
                     go.transform.position = Here;
                     go.AddComponent<ZNetView>().GetZDO().Set("bait", a[1]);
