@@ -53,6 +53,7 @@ namespace PondHost
                 go.AddComponent<Rigidbody>();
             }
             Prefab(prefabs, "BarleyFlour").AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "BarleyFlour";
+            ZNetScene.instance.GetPrefab("BarleyFlour").AddComponent<Rigidbody>();
             Prefab(prefabs, "piece_chest_wood");
             if (!dedicated) new GameObject("Player").AddComponent<Player>();
             // BepInEx's part: the plug-in type carrying [BepInPlugin], added to a new GameObject.
@@ -112,7 +113,12 @@ namespace PondHost
                     GameObject prefab = ZNetScene.instance.GetPrefab(a[1]);
                     if (prefab == null) return "Unknown prefab " + a[1];
                     int count = a.Length > 2 ? int.Parse(a[2], CultureInfo.InvariantCulture) : 1;
-                    for (int i = 0; i < count; i++) Object.Instantiate(prefab, Here, Quaternion.identity);
+                    for (int i = 0; i < count; i++)
+                    {
+                        ItemDrop item = Object.Instantiate(prefab, Here, Quaternion.identity).GetComponent<ItemDrop>();
+                        // "spawn PREFAB N LEVEL": an item spawns at that quality, kept in its ZDO.
+                        if (a.Length > 3 && item != null) { item.SetQuality(int.Parse(a[3], CultureInfo.InvariantCulture)); ItemDrop.SaveToZDO(item.m_itemData, item.GetComponent<ZNetView>().GetZDO()); }
+                    }
                     return "Spawned " + count + " " + a[1];
                 }
                 case "drop":
