@@ -76,7 +76,8 @@ namespace PondHost
         {
             if (ZNet.instance != null) Object.Destroy(ZNet.instance.gameObject);
             ZNet net = new GameObject("_ZNet").AddComponent<ZNet>();
-            net.m_isServer = true;
+            // A client process joins its server's world (the server tells it when connected).
+            net.m_isServer = ZNet.s_clientId == null;
             net.m_world = new World { m_name = name, m_uid = WorldUid(name) };
             if (admins != null) net.m_adminList.AddRange(admins);
         }
@@ -180,7 +181,7 @@ namespace PondHost
                     return "Moved " + Name(fish.gameObject);
                 }
                 case "world":
-                    EnterWorld(a[1]);
+                    EnterWorld(a[1], ZNet.instance.m_adminList);
                     return "Entered world " + a[1];
                 default:
                     return "Unknown command " + a[0];
