@@ -27,6 +27,8 @@ namespace Tallavia.FishFarming.Valheim
             // no longer listed, IndexOf gives -1 and the rotation starts at index 0. With no
             // species the loop does not run.
             int first = species.IndexOf(lastReleasedSpecies); first = species.Count == 0 ? 0 : (first + 1) % species.Count;
+            // Set before the species are tried, so a species paused below keeps its reason as the status.
+            offspringStatus = "No grown virtual surplus yet; keep feeding to produce offspring";
             for (int attempt = 0; attempt < species.Count; attempt++)
             {
                 string candidate = species[(first + attempt) % species.Count];
@@ -145,8 +147,6 @@ namespace Tallavia.FishFarming.Valheim
                 // At most one fish is released per call, whether the attempt succeeded or threw.
                 return;
             }
-            // Reached only when every species was skipped.
-            offspringStatus = "No grown virtual surplus yet; keep feeding to produce offspring";
         }
 
         private void ChangeRadius(float delta)
