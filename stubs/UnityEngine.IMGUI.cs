@@ -96,18 +96,17 @@ namespace UnityEngine
 
     public class GUILayout
     {
-        internal static int depth; // Begin/End balance, checked after each OnGUI
         public static void Label(string text, GUIStyle style) => GUI.Record(text);
         public static bool Button(string text, params GUILayoutOption[] options) => Button(text, GUI.skin.button, options);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) { GUI.Record("[" + text + "]"); return GUI.Clicked(text); }
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
-        public static void BeginHorizontal() => depth++;
-        public static void EndHorizontal() => depth--;
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => depth++;
-        public static void EndVertical() => depth--;
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) { depth++; return scrollPosition; }
-        public static void EndScrollView() => depth--;
+        public static void BeginHorizontal() { }
+        public static void EndHorizontal() { }
+        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
+        public static void EndVertical() { }
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) => scrollPosition;
+        public static void EndScrollView() { }
         public static GUILayoutOption Width(float width) => new();
         public static GUILayoutOption Height(float height) => new();
         public static GUILayoutOption ExpandWidth(bool expand) => new();

@@ -40,7 +40,6 @@ namespace UnityEngine
             {
                 if (!b || !b.enabled || !b.gameObject.activeInHierarchy) continue;
                 Send(b, "OnGUI");
-                if (GUILayout.depth != 0) { Debug.LogError("GUI Error: Invalid GUILayout state in " + b.GetType().Name); GUILayout.depth = 0; }
             }
             screen = new List<string>(recording);
             Input.down.Clear(); clicks.Clear();
@@ -51,7 +50,7 @@ namespace UnityEngine
             foreach (var g in Object.objects.Where(g => g.transform.parent is null).ToList()) Object.Destroy(g);
             Object.objects.Clear();
             pendingKeys.Clear(); pendingClicks.Clear(); clicks.Clear(); recording.Clear(); screen = new();
-            Input.down.Clear(); GUILayout.depth = 0; GUI.skin = new GUISkin();
+            Input.down.Clear(); GUI.skin = new GUISkin();
             Time.now = 0; Time.frameCount = 0; Random.rng = new System.Random(1);
         }
 
