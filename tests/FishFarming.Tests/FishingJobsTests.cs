@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Text;
 using PondHost;
 using Xunit;
 
@@ -15,10 +14,9 @@ public class FishingJobsTests : PluginWorld
     /// <summary>Writes the settings and the world's PondZone.txt (corners, or none for a circle), then starts the game.</summary>
     void StartAtPond(string settings = "", string corners = "VERTEX|-10|-10\nVERTEX|10|-10\nVERTEX|10|10\nVERTEX|-10|10\n")
     {
-        File.WriteAllText(Path.Combine(Dir, "tallavia.valheim.fishfarming.cfg"), settings);
-        string world = Path.Combine(Dir, "TALLAVIA_FishFarming_Worlds", Encoding.UTF8.GetBytes(Game.WorldUid("PondWorld").ToString()).Aggregate("", (s, b) => s + b.ToString("X2")));
-        Directory.CreateDirectory(world);
-        File.WriteAllText(Path.Combine(world, "PondZone.txt"), "POND|HarborPond\nENABLED|1\nX|0\nY|0\nZ|0\nRADIUS|10\nHEIGHT|8\n" + corners);
+        File.WriteAllText(Cfg, settings);
+        Directory.CreateDirectory(WorldDir);
+        File.WriteAllText(Path.Combine(WorldDir, "PondZone.txt"), "POND|HarborPond\nENABLED|1\nX|0\nY|0\nZ|0\nRADIUS|10\nHEIGHT|8\n" + corners);
         Start();
     }
 

@@ -13,11 +13,9 @@ namespace FishFarming.Tests;
 public class HostJobsATests : PluginWorld
 {
     const string Feed = "tallavia_ff_balanced_fish_feed";
-    string WorldDir => Directory.GetDirectories(Path.Combine(Dir, "TALLAVIA_FishFarming_Worlds")).Single();
     string[] Lines(string file) => File.ReadAllLines(Path.Combine(WorldDir, file));
-    string Screen() => Game.Run("screen");
     string[] Listed(string prefab) => Game.Run("list").Split('\n').Where(l => l.Contains(" " + prefab + " ")).ToArray();
-    void Settings(string text) => File.WriteAllText(Path.Combine(Dir, "tallavia.valheim.fishfarming.cfg"), text);
+    void Settings(string text) => File.WriteAllText(Cfg, text);
 
     /// <summary>Standing at water level (y 30), the user marks the pond centre at (10, 30, 10): a 15 m circle.</summary>
     void StartWithPond(params string[] then)
@@ -53,8 +51,7 @@ public class HostJobsATests : PluginWorld
         // A zone in the settings file belongs to another world: a new world does not inherit it.
         Settings("[PondZone]\nEnabled = true\nCenterX = 5\n");
         Start();
-        string key = Convert.ToHexString(Encoding.UTF8.GetBytes(Game.WorldUid("PondWorld").ToString()));
-        Assert.Equal(Path.Combine(Dir, "TALLAVIA_FishFarming_Worlds", key), WorldDir);
+        Assert.Equal(WorldDir, Directory.GetDirectories(Path.Combine(Dir, "TALLAVIA_FishFarming_Worlds")).Single());
         Assert.Equal(new[] { "POND|HarborPond", "ENABLED|0", "X|5" }, Lines("PondZone.txt").Take(3));
         Game.Quit();
         Start();

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using PondHost;
 using UnityEngine;
 using Xunit;
@@ -14,10 +13,7 @@ namespace FishFarming.Tests;
 public class HostJobsBTests : PluginWorld
 {
     const string Feed = "tallavia_ff_balanced_fish_feed";
-    string Cfg => Path.Combine(Dir, "tallavia.valheim.fishfarming.cfg");
-    string WorldDir => Path.Combine(Dir, "TALLAVIA_FishFarming_Worlds", Convert.ToHexString(Encoding.UTF8.GetBytes(Game.WorldUid("PondWorld").ToString())));
     string Text(string file) => File.ReadAllText(Path.Combine(WorldDir, file));
-    string Screen() => Game.Run("screen");
     static Fish[] Fishes() => Object.FindObjectsByType<Fish>(FindObjectsSortMode.None);
 
     /// <summary>A save of this world's pond from an earlier run (the world folder's file, under the pond's header).</summary>

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using Tallavia.FishFarming.Core;
 using Xunit;
@@ -8,8 +7,6 @@ namespace FishFarming.Tests;
 
 public class PluginStartTests : PluginWorld
 {
-    string WorldDir => Directory.GetDirectories(Path.Combine(Dir, "TALLAVIA_FishFarming_Worlds")).Single();
-
     PondPopulation Pond() => (PondPopulation)Game.Plugin.GetType().GetField("serverPond", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Game.Plugin);
 
     [Fact]

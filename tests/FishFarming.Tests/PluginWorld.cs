@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using PondHost;
 using Xunit;
 
@@ -14,6 +15,9 @@ public abstract class PluginWorld : IDisposable
     protected readonly StringWriter Out = new StringWriter();
     readonly TextWriter console = Console.Out;
     protected Game Game;
+    protected string Cfg => Path.Combine(Dir, "tallavia.valheim.fishfarming.cfg");
+    /// <summary>The default world's folder: the hex of its uid's text, as the plug-in names it.</summary>
+    protected string WorldDir => Path.Combine(Dir, "TALLAVIA_FishFarming_Worlds", Convert.ToHexString(Encoding.UTF8.GetBytes(Game.WorldUid("PondWorld").ToString())));
 
     protected PluginWorld() { Directory.CreateDirectory(Dir); Console.SetOut(Out); }
 
@@ -31,6 +35,8 @@ public abstract class PluginWorld : IDisposable
         foreach (string line in lines) { output += Game.Run(line) + "\n"; Game.Frame(); }
         return output;
     }
+
+    protected string Screen() => Game.Run("screen");
 
     public void Dispose()
     {
