@@ -52,9 +52,10 @@ namespace PondHost
                 go.AddComponent<Fish>().m_baits.Add(fish.Value);
                 go.AddComponent<Rigidbody>();
             }
-            Prefab(prefabs, "BarleyFlour").AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "BarleyFlour";
+            GameObject flour = Prefab(prefabs, "BarleyFlour");
+            flour.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "BarleyFlour";
             // Items lying in the world have a body (the feed the plug-in clones from it floats through it).
-            ZNetScene.instance.GetPrefab("BarleyFlour").AddComponent<Rigidbody>();
+            flour.AddComponent<Rigidbody>();
             Prefab(prefabs, "piece_chest_wood");
             if (!dedicated) new GameObject("Player").AddComponent<Player>();
             // BepInEx's part: the plug-in type carrying [BepInPlugin], added to a new GameObject.
