@@ -102,6 +102,7 @@ namespace BepInEx.Configuration
                 { Console.WriteLine($"[Warning:   BepInEx] Config value of setting \"{section}.{key}\" could not be parsed and will be ignored. Reason: {e.Message}"); }
             }
             entries[(section, key)] = entry;
+            if (!fileValues.ContainsKey((section, key))) Save();
             return entry;
         }
 
