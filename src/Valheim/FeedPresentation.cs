@@ -45,6 +45,7 @@ internal static class FeedPresentation
                     retainedAssets.Add(texture);
                     retainedAssets.Add(sprite);
                 }
+                else UnityEngine.Object.Destroy(texture);
             }
             // Sacks also receive a procedural model. Guide displays keep the flat inventory icon
             // and are not concealed with the sack mesh.
@@ -142,7 +143,7 @@ internal static class FeedPresentation
         go.AddComponent<MeshFilter>().sharedMesh=mesh;
         var renderer=go.AddComponent<MeshRenderer>();
         var fallback=Shader.Find("Standard")??Shader.Find("Diffuse");
-        if(fallback==null)return;
+        if(fallback==null&&vanillaMaterial==null)return;
         // A new Material is made so the tint never reaches the shared vanilla material.
         var material=vanillaMaterial!=null?new Material(vanillaMaterial):new Material(fallback);
         if(material.HasProperty("_Color"))material.color=tint;

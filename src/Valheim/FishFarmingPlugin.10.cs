@@ -681,7 +681,9 @@ namespace Tallavia.FishFarming.Valheim
             {
                 return;
             }
-            // Scans first so activation uses current registered fish, not the last scan's.
+            // Scans first so activation uses current registered fish, not the last scan's. The
+            // scan may auto-activate pairs itself, so those count toward the status too.
+            int activeBeforeScan = activatedBreeders.Count;
             ScanPhysicalFish();
             Dictionary<string, int> perSpecies = new Dictionary<string, int>(StringComparer.Ordinal);
             foreach (string species in presentRegisteredFish.Values)
@@ -710,7 +712,7 @@ namespace Tallavia.FishFarming.Valheim
                 serverPond.Revision++;
                 SaveState();
             }
-            breedingStatus = activated.ToString() + " new species activated. Live fish remain in the world; offspring stay virtual.";
+            breedingStatus = (activatedBreeders.Count - activeBeforeScan).ToString() + " new species activated. Live fish remain in the world; offspring stay virtual.";
             UpdateLocalSnapshot();
         }
 
