@@ -568,6 +568,7 @@ namespace Tallavia.FishFarming.Valheim
             }
             try
             {
+                HashSet<string> activeBeforeScan = new HashSet<string>(activatedBreeders, StringComparer.Ordinal);
                 ScanPhysicalFish();
                 Dictionary<string, int> perSpecies = new Dictionary<string, int>(StringComparer.Ordinal);
                 foreach (string species in presentRegisteredFish.Values)
@@ -598,9 +599,9 @@ namespace Tallavia.FishFarming.Valheim
                 foreach (string species in legacyBreeders)
                 {
                     int count;
-                    // Add returns false for species that are already active, so they are not
-                    // counted as recovered.
-                    if (perSpecies.TryGetValue(species, out count) && count >= 2 && activatedBreeders.Add(species))
+                    // Add returns false for species that are already active; those are counted
+                    // as recovered only when the rescan itself auto-activated them.
+                    if (perSpecies.TryGetValue(species, out count) && count >= 2 && (activatedBreeders.Add(species) || !activeBeforeScan.Contains(species)))
                     {
                         recovered++;
                     }
