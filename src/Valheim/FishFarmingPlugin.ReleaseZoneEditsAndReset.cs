@@ -121,8 +121,7 @@ namespace Tallavia.FishFarming.Valheim
 
                     if(!MarkFishOrigin(released.GetComponent<Fish>()))
                     {
-                        ZNetView mark=released.GetComponent<ZNetView>();
-                        if(mark!=null&&mark.IsValid()&&ZNetScene.instance!=null)ZNetScene.instance.Destroy(released);else UnityEngine.Object.Destroy(released);
+                        if(releasedView!=null&&releasedView.IsValid()&&ZNetScene.instance!=null)ZNetScene.instance.Destroy(released);else UnityEngine.Object.Destroy(released);
                         offspringStatus="Release aborted: fish origin could not be persisted";
                         base.Logger.LogError(offspringStatus); return;
                     }

@@ -317,14 +317,14 @@ public sealed partial class FishFarmingPlugin : BaseUnityPlugin
     {
       int split = parts[i].IndexOf('=');
       if (split <= 0) continue;
-      string prefab = parts[i].Substring(0, split); int value;
-      if (prefab == "ACTIVE")
+      string key = parts[i].Substring(0, split); int value;
+      if (key == "ACTIVE")
       {
         string breeder = parts[i].Substring(split + 1);
         if (breeder.Length > 0 && breeder.Length < 32) hudActiveBreederSpecies.Add(breeder);
         continue;
       }
-      if (prefab == "REGISTERED")
+      if (key == "REGISTERED")
       {
         string[] fields = parts[i].Substring(split + 1).Split(',');
         int count;
@@ -333,7 +333,7 @@ public sealed partial class FishFarmingPlugin : BaseUnityPlugin
           hudRegisteredBreederCounts[fields[0]] = count;
         continue;
       }
-      if (prefab == "STAGE")
+      if (key == "STAGE")
       {
         string[] fields = parts[i].Substring(split + 1).Split(',');
         int adults, juveniles, fry, eggs;
@@ -345,13 +345,13 @@ public sealed partial class FishFarmingPlugin : BaseUnityPlugin
           hudGrowthStages[fields[0]] = eggs.ToString() + " eggs / " + fry.ToString() + " fry / " + juveniles.ToString() + " juveniles / " + adults.ToString() + " virtual adults";
         continue;
       }
-      if (prefab == "BREED")
+      if (key == "BREED")
       {
         string breeder = parts[i].Substring(split + 1);
         if (breeder.Length > 0 && breeder.Length < 32) hudBreedingSpecies.Add(breeder);
         continue;
       }
-      if (prefab == "PT")
+      if (key == "PT")
       {
         string[] fields = parts[i].Substring(split + 1).Split(',');
         float px, pz;
@@ -363,7 +363,7 @@ public sealed partial class FishFarmingPlugin : BaseUnityPlugin
       if (!int.TryParse(parts[i].Substring(split + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out value) || value < 0) continue;
       // Capacities are floored at 1 and the cycle time is capped at one day. PONDUSED is ignored.
       // Any other key is taken as a prefab count.
-      if (prefab == "FEED") hudFeed = value; else if (prefab == "FEEDMAX") hudFeedCapacity = Mathf.Max(1, value); else if (prefab == "PONDCAP") hudPondCapacity = Mathf.Max(1, value); else if (prefab == "PONDUSED") continue; else if (prefab == "NEXTCYCLE") hudSecondsToCycle = Math.Min(value, 86400); else parsed[prefab] = value;
+      if (key == "FEED") hudFeed = value; else if (key == "FEEDMAX") hudFeedCapacity = Mathf.Max(1, value); else if (key == "PONDCAP") hudPondCapacity = Mathf.Max(1, value); else if (key == "PONDUSED") continue; else if (key == "NEXTCYCLE") hudSecondsToCycle = Math.Min(value, 86400); else parsed[key] = value;
     }
     OnNewAuthoritativeCounts(parsed);
     if (hudFeed >= 0)

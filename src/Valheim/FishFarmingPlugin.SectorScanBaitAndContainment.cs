@@ -61,7 +61,7 @@ namespace Tallavia.FishFarming.Valheim
                 // snapshot's state.
                 if (lastSectorQueryFrame == Time.frameCount) return pondSectorCacheValid;
                 lastSectorQueryFrame = Time.frameCount;
-                SimulationDistance dragons = new SimulationDistance(0, 0, true);
+                SimulationDistance thisSectorOnly = new SimulationDistance(0, 0, true);
                 // One to three sectors are scanned per frame, so a pass over up to 36 sectors
                 // takes between 12 and 36 frames.
                 int budget = Mathf.Clamp(sectorsPerFrame.Value, 1, 3);
@@ -69,7 +69,7 @@ namespace Tallavia.FishFarming.Valheim
                 {
                     pondSectorScratch.Clear();
                     Stopwatch sectorWatch = Stopwatch.StartNew();
-                    ZDOMan.instance.FindSectorObjects(new Vector2s(sectorNextX, sectorNextY), dragons, pondSectorScratch, null);
+                    ZDOMan.instance.FindSectorObjects(new Vector2s(sectorNextX, sectorNextY), thisSectorOnly, pondSectorScratch, null);
                     sectorWatch.Stop();
                     sectorBuildWorstMs = Mathf.Max(sectorBuildWorstMs, (float)sectorWatch.Elapsed.TotalMilliseconds);
                     pendingSectorZdos.AddRange(pondSectorScratch);
