@@ -81,7 +81,7 @@ namespace Tallavia.FishFarming.Valheim
                     {
                         // Pickup is invoked only when it takes exactly one argument, the local
                         // player.
-                        MethodInfo pickup = HarmonyLib.AccessTools.Method(typeof(Fish), "Pickup");
+                        MethodInfo pickup = AccessTools.Method(typeof(Fish), "Pickup");
                         if (pickup != null && pickup.GetParameters().Length == 1) pickup.Invoke(fish, new object[] { Player.m_localPlayer });
                     }
                 }
@@ -112,7 +112,7 @@ namespace Tallavia.FishFarming.Valheim
             int knownCount;
             // A client blocks only with a snapshot at most 6 seconds old and a known count for the
             // species. A stale snapshot or an unknown species never blocks here.
-            return registered && hudZoneKnown && IsInsideHudZone(fish.transform.position) && lastSnapshotReceivedAt >= 0f && Time.unscaledTime - lastSnapshotReceivedAt <= 6f && hudZoneKnown && hudCounts.TryGetValue(species, out knownCount) && knownCount <= 2;
+            return registered && hudZoneKnown && IsInsideHudZone(fish.transform.position) && lastSnapshotReceivedAt >= 0f && Time.unscaledTime - lastSnapshotReceivedAt <= 6f && hudCounts.TryGetValue(species, out knownCount) && knownCount <= 2;
         }
 
         private static bool ShouldProtectLastPair(int count)
@@ -524,7 +524,7 @@ namespace Tallavia.FishFarming.Valheim
                     FormatSnapshot(serverPond),
                     FormatObserved(),
                     FormatRegistered(),
-                    "Activated species: " + string.Join(",", new List<string>(activatedBreeders).ToArray()),
+                    "Activated species: " + string.Join(",", activatedBreeders),
                     "Fish origin loaded: " + ownedFishPresent,
                     "Release state: " + offspringStatus,
                     "Feed state: " + feedStatus

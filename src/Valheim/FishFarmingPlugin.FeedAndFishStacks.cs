@@ -697,7 +697,7 @@ namespace Tallavia.FishFarming.Valheim
                         InvalidatePondSectorCache();
                         nextScan = 0f;
                         Logger.LogInfo("Split stacked " + species + " fish: source " + uid +
-                            " now " + Math.Max(1, original - (attemptsUsed + 1)) +
+                            " now " + remaining +
                             ", split budget " + (attemptsUsed + 1) + "/" + (original - 1) +
                             ", created 1 individual quality " + firstQuality);
                         // At most one fish is split per call, across all species.
@@ -807,7 +807,7 @@ namespace Tallavia.FishFarming.Valheim
             }
             // The water level is read by reflection from m_waterLevel. If the field is missing or
             // not a float, it returns false and nothing is moved.
-            FieldInfo field = ((object)ZoneSystem.instance).GetType().GetField("m_waterLevel", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            FieldInfo field = ZoneSystem.instance.GetType().GetField("m_waterLevel", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
             if (field == null || field.FieldType != typeof(float))
             {
                 return false;

@@ -380,9 +380,6 @@ namespace Tallavia.FishFarming.Valheim
             GUI.Label(new Rect(x + pad, y + 10f * scale, titleColumnW, 38f * scale), "FISH POND", hudHeadingStyle);
             hudHeadingStyle.alignment = TextAnchor.MiddleRight;
             Rect totalRect = new Rect(x + pad + titleColumnW, y + 10f * scale, width - pad * 2f - titleColumnW, 38f * scale);
-            string totalLabel = "TOTAL: ";
-            string totalValue = total.ToString(CultureInfo.InvariantCulture);
-            string totalSeparator = "/";
             // The server reads the live pond capacity and others use hudPondCapacity. Zero or less
             // shows "--".
             string totalCapacityText = (isServer && serverPond != null ?
@@ -390,7 +387,7 @@ namespace Tallavia.FishFarming.Valheim
                 ? (isServer && serverPond != null ? serverPond.Capacity : hudPondCapacity)
                     .ToString(CultureInfo.InvariantCulture)
                 : "--";
-            GUI.Label(totalRect, totalLabel + totalValue + totalSeparator + totalCapacityText, hudHeadingStyle);
+            GUI.Label(totalRect, "TOTAL: " + total.ToString(CultureInfo.InvariantCulture) + "/" + totalCapacityText, hudHeadingStyle);
 
             // Read-only players remain informed without being shown management prompts.
             hudHintStyle.alignment = TextAnchor.MiddleLeft;

@@ -317,8 +317,8 @@ namespace Tallavia.FishFarming.Valheim
                     // Fewer than two live fish takes precedence over empty feed, because without a
                     // pair no eggs are possible regardless of food.
                     var state = adults < 2 ? "PAUSED: fewer than 2 live fish" : hudFeed <= 0 ? "NO NEW EGGS: no food (existing offspring still grow)" : $"BREEDING: {activePairs} active pair{(activePairs == 1 ? "" : "s")}";
-                    var interval = PondEngine.EggIntervalDays(species) * (isServer ? eggIntervalMultiplier.Value : 1d);
-                    var maturity = PondEngine.MaturityDays(species) * (isServer ? maturityMultiplier.Value : 1d);
+                    var interval = PondEngine.EggIntervalDays(species);
+                    var maturity = PondEngine.MaturityDays(species);
                     GUILayout.Label($"{SpeciesName(species)} | {adults} live | {state} | egg: {interval.ToString("0.##", CultureInfo.InvariantCulture)} days | maturity: {maturity.ToString("0.##", CultureInfo.InvariantCulture)} days", detailStyle);
                     if (hudGrowthStages.TryGetValue(species, out var stages)) GUILayout.Label("  " + stages, detailStyle);
                 }
@@ -337,8 +337,8 @@ namespace Tallavia.FishFarming.Valheim
             {
                 adultsBySpecies.TryGetValue(species, out int adults);
                 var state = adults < 2 ? "PAUSED: fewer than 2 live fish" : serverPond == null || serverPond.Feed <= 0 ? "NO NEW EGGS: no food (existing offspring still grow)" : $"BREEDING: {PondEngine.BreedingPairs(adults)} active pair(s)";
-                var interval = PondEngine.EggIntervalDays(species) * (isServer ? eggIntervalMultiplier.Value : 1d);
-                var maturity = PondEngine.MaturityDays(species) * (isServer ? maturityMultiplier.Value : 1d);
+                var interval = PondEngine.EggIntervalDays(species) * eggIntervalMultiplier.Value;
+                var maturity = PondEngine.MaturityDays(species) * maturityMultiplier.Value;
                 GUILayout.Label($"{SpeciesName(species)} | {adults} live | {state} | egg: {interval.ToString("0.##", CultureInfo.InvariantCulture)} days | maturity: {maturity.ToString("0.##", CultureInfo.InvariantCulture)} days", detailStyle);
             }
         }

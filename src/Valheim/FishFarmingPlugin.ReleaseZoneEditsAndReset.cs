@@ -20,7 +20,7 @@ namespace Tallavia.FishFarming.Valheim
             // The cap is the smaller of the configured limit and the ecology capacity, each raised
             // to at least 2. For example, a limit of 10 with a capacity of 6 stops releases at 6
             // fish.
-            if (physicalTotal >= Mathf.Min(Mathf.Max(2,maxLiveFish.Value), System.Math.Max(2,calculatedPondCapacity)))
+            if (physicalTotal >= Mathf.Min(Mathf.Max(2,maxLiveFish.Value), Math.Max(2,calculatedPondCapacity)))
             { offspringStatus = "Loaded-fish capacity reached"; return; }
             List<string> species = new List<string>(activatedBreeders); species.Sort(StringComparer.Ordinal);
             // Species are taken in turn, starting after the last one released. If that species is
@@ -36,7 +36,7 @@ namespace Tallavia.FishFarming.Valheim
                 double worldNow=ZNet.instance!=null?ZNet.instance.GetTimeSeconds():0.0;
                 // One world hour is a day length divided by 24. Without an EnvMan the default 1800
                 // s day gives 75 s.
-                double worldHourSeconds=(EnvMan.instance!=null?System.Math.Max(1.0,EnvMan.instance.m_dayLengthSec):1800.0)/24.0;
+                double worldHourSeconds=(EnvMan.instance!=null?Math.Max(1.0,EnvMan.instance.m_dayLengthSec):1800.0)/24.0;
                 // Entries older than an hour are dropped, and so are entries stamped later than
                 // the current world time, so a clock that moved backwards cannot block releases.
                 recent.RemoveAll(t=>worldNow-t>=worldHourSeconds||worldNow<t);
