@@ -87,7 +87,7 @@ public static class PondEcology
             int physical = occupied.TryGetValue(kv.Key, out var p) ? p : 0;
             // Adults beyond two count as virtual fish only when at least two physical fish exist.
             // Species seen only physically keep their physical count.
-            int virtualFish = physical >= 2 ? Math.Max(0, kv.Value.Adults - 2) : 0;
+            int virtualFish = physical >= 2 ? Math.Max(0, kv.Value.Adults - PondEngine.ProtectedBreeders) : 0;
             int aggregates = Math.Max(0, kv.Value.Eggs) + Math.Max(0, kv.Value.Fry) + Math.Max(0, kv.Value.Juveniles);
             int total = physical + virtualFish + aggregates;
             if (total > 0) occupied[kv.Key] = total;

@@ -775,7 +775,7 @@ namespace Tallavia.FishFarming.Valheim
                 }
                 // Surplus is adults minus 2 protected minus this species' reservations, never
                 // below 0; with 7 adults and 2 reservations that gives 3.
-                lines.Add(SpeciesName(stock.SpeciesId) + ": " + stock.Adults.ToString() + " adults | " + PondEngine.BreedingPairs(stock.Adults).ToString() + " active pairs (including reserve) | 2 protected | " + Math.Max(0, stock.Adults - 2 - reserved).ToString() + " surplus");
+                lines.Add(SpeciesName(stock.SpeciesId) + ": " + stock.Adults.ToString() + " adults | " + PondEngine.BreedingPairs(stock.Adults).ToString() + " active pairs (including reserve) | 2 protected | " + Math.Max(0, stock.Adults - PondEngine.ProtectedBreeders - reserved).ToString() + " surplus");
                 lines.Add("  " + stock.Juveniles.ToString() + " juveniles / " + stock.Fry.ToString() + " fry / " + stock.Eggs.ToString() + " eggs");
             }
             return string.Join("\n", lines.ToArray());

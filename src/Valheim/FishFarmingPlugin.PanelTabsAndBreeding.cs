@@ -276,7 +276,7 @@ namespace Tallavia.FishFarming.Valheim
             if (serverPond == null) return 0;
             var total = 0;
             foreach (var species in activatedBreeders)
-                if (serverPond.Species.TryGetValue(species, out var stock)) total += Math.Max(0, stock.Adults - 2);
+                if (serverPond.Species.TryGetValue(species, out var stock)) total += Math.Max(0, stock.Adults - PondEngine.ProtectedBreeders);
             return total;
         }
 

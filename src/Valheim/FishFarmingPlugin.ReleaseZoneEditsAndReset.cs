@@ -45,7 +45,7 @@ namespace Tallavia.FishFarming.Valheim
                 { offspringStatus = "Release paused: species hourly limit reached for "+SpeciesName(candidate); continue; }
                 SpeciesStock stock;
                 // A species is released from only while it has more than two adults.
-                if (!serverPond.Species.TryGetValue(candidate, out stock) || stock.Adults <= 2) continue;
+                if (!serverPond.Species.TryGetValue(candidate, out stock) || stock.Adults <= PondEngine.ProtectedBreeders) continue;
 
                 // Present registered breeders count as live candidates. Remove one virtual surplus
                 // fish only after at least one prefabricated offspring is physically created.
@@ -60,7 +60,7 @@ namespace Tallavia.FishFarming.Valheim
                 if (prefab == null || prefab.GetComponent<Fish>() == null) { offspringStatus = "Missing Fish prefab: " + candidate; continue; }
                 // Offspring are placed near the zone centre, falling back to random interior points.
                 Vector3 spawn = new Vector3(zoneX.Value, zoneY.Value - 0.6f, zoneZ.Value);
-                float angle = UnityEngine.Random.Range(0f, 6.28318f);
+                float angle = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
                 // The offset is at most 3 m or 30% of the radius, whichever is smaller. A radius
                 // of 5 gives up to 1.5 m.
                 float radiusDistance = UnityEngine.Random.Range(0f, Mathf.Min(3f, zoneRadius.Value * 0.3f));
