@@ -264,19 +264,17 @@ namespace Tallavia.FishFarming.Valheim
             {
                 nextZdoDiagnosticLog = Time.unscaledTime + 60f;
                 int feed = serverPond == null ? -1 : serverPond.Feed;
-                Logger.LogInfo(string.Concat(new string[]
-                {
-                    "Server ZDO fish scan: candidate=", lastNetworkFishCandidates.ToString(),
-                    ", insidePolygon=", PhysicalTotal().ToString(),
-                    ", registeredPresent=", presentRegisteredFish.Count.ToString(),
-                    ", feedCandidates=", lastNetworkFeedCandidates.ToString(),
-                    ", feed=", feed.ToString(),
-                    ", enumerationOK=", zdoScanReady.ToString(),
-                    ", sectorCandidates=", pondSectorCandidateCount.ToString(),
-                    ", sectorQueryMs=", lastPondSectorScanMs.ToString("F2", CultureInfo.InvariantCulture),
-                    ", worstQueryMs=", worstPondSectorScanMs.ToString("F2", CultureInfo.InvariantCulture),
-                    ", queries=", pondSectorScanCount.ToString()
-                }));
+                Logger.LogInfo(
+                    "Server ZDO fish scan: candidate=" + lastNetworkFishCandidates.ToString() +
+                    ", insidePolygon=" + PhysicalTotal().ToString() +
+                    ", registeredPresent=" + presentRegisteredFish.Count.ToString() +
+                    ", feedCandidates=" + lastNetworkFeedCandidates.ToString() +
+                    ", feed=" + feed.ToString() +
+                    ", enumerationOK=" + zdoScanReady.ToString() +
+                    ", sectorCandidates=" + pondSectorCandidateCount.ToString() +
+                    ", sectorQueryMs=" + lastPondSectorScanMs.ToString("F2", CultureInfo.InvariantCulture) +
+                    ", worstQueryMs=" + worstPondSectorScanMs.ToString("F2", CultureInfo.InvariantCulture) +
+                    ", queries=" + pondSectorScanCount.ToString());
             }
 
             // Counts are passed on after every completed scan, even when the signature did not

@@ -85,7 +85,7 @@ public sealed partial class FishFarmingPlugin : BaseUnityPlugin
     // Peer 0 means there is no requester. Since 0 addresses every peer in ZRoutedRpc, it must not
     // be used as a reply target.
     if (resetFinalRequesterPeer != 0 && ZRoutedRpc.instance != null)
-      ZRoutedRpc.instance.InvokeRoutedRPC(resetFinalRequesterPeer, ZoneEditReply, new object[] { done });
+      ZRoutedRpc.instance.InvokeRoutedRPC(resetFinalRequesterPeer, ZoneEditReply, done);
     // Cleared so a later reset does not reply to a previous requester.
     resetFinalRequesterPeer = 0;
   }
@@ -99,7 +99,7 @@ public sealed partial class FishFarmingPlugin : BaseUnityPlugin
     resetStatus = error;
     Logger.LogError(error);
     if (resetFinalRequesterPeer != 0 && ZRoutedRpc.instance != null)
-      ZRoutedRpc.instance.InvokeRoutedRPC(resetFinalRequesterPeer, ZoneEditReply, new object[] { error });
+      ZRoutedRpc.instance.InvokeRoutedRPC(resetFinalRequesterPeer, ZoneEditReply, error);
     resetFinalRequesterPeer = 0;
   }
 
@@ -116,7 +116,7 @@ public sealed partial class FishFarmingPlugin : BaseUnityPlugin
     // Fields are joined with the unit separator and read back by position in OnSnapshotResponse,
     // so their order must match there. The HUD payload is last and uses ';' inside.
     string payload = FormatSnapshot(serverPond) + "\u001F" + FormatObserved() + "\u001F" + FormatZone() + "\u001F" + FormatRegistered() + "\u001F" + FormatHudPayload();
-    ZRoutedRpc.instance.InvokeRoutedRPC(sender, SnapshotResponse, new object[] { payload });
+    ZRoutedRpc.instance.InvokeRoutedRPC(sender, SnapshotResponse, payload);
   }
 
   void OnSnapshotRequest(long sender, string requestedPond)
@@ -127,7 +127,7 @@ public sealed partial class FishFarmingPlugin : BaseUnityPlugin
       Logger.LogWarning("Snapshot requested for PondId '" + requestedPond + "' but server uses '" + serverPond.PondId + "'");
       // The client detects this reply by its "ERROR:" prefix. It is sent before the rate limit is
       // checked.
-      ZRoutedRpc.instance.InvokeRoutedRPC(sender, SnapshotResponse, new object[] { "ERROR: PondId mismatch. Server=" + serverPond.PondId + " Client=" + requestedPond });
+      ZRoutedRpc.instance.InvokeRoutedRPC(sender, SnapshotResponse, "ERROR: PondId mismatch. Server=" + serverPond.PondId + " Client=" + requestedPond);
       return;
     }
     float allowed;
