@@ -597,10 +597,11 @@ namespace Tallavia.FishFarming.Valheim
                 foreach (string species in legacyBreeders)
                 {
                     int count;
-                    // Add returns false for species that are already active; those are counted
-                    // as recovered only when the rescan itself auto-activated them.
-                    if (perSpecies.TryGetValue(species, out count) && count >= 2 && (activatedBreeders.Add(species) || !activeBeforeScan.Contains(species)))
+                    // A species counts as recovered when it was not active before the rescan,
+                    // also when the rescan itself auto-activated it.
+                    if (perSpecies.TryGetValue(species, out count) && count >= 2 && !activeBeforeScan.Contains(species))
                     {
+                        activatedBreeders.Add(species);
                         recovered++;
                     }
                 }
