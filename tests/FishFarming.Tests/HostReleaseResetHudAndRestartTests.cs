@@ -8,9 +8,9 @@ using Object = UnityEngine.Object;
 
 namespace FishFarming.Tests;
 
-/// <summary>Issue 4, jobs 8-14 on a host: offspring release, stack splitting, reset, diagnostics and settings, HUD and
+/// <summary>On a host: offspring release, stack splitting, reset, diagnostics and settings, HUD and
 /// notifications, legacy import, restart; driven through PondHost's console lines as a user types them.</summary>
-public class HostJobsBTests : PluginWorld
+public class HostReleaseResetHudAndRestartTests : PluginWorld
 {
     const string Feed = "tallavia_ff_balanced_fish_feed";
     string Text(string file) => File.ReadAllText(Path.Combine(WorldDir, file));
@@ -32,7 +32,6 @@ public class HostJobsBTests : PluginWorld
         Run("pos 0 29 0", "key F7", "click Pond boundary", "click Set pond center to my position", "key F7");
     }
 
-    // Job 8
     [Fact]
     public void AGrownSurplusAdultIsReleasedAsARealFishTaggedWithThePond()
     {
@@ -91,7 +90,6 @@ public class HostJobsBTests : PluginWorld
         Assert.DoesNotContain("MATURE", Text("PondState.txt"));
     }
 
-    // Job 9
     [Fact]
     public void AFishStackDroppedInThePondBecomesSingleFishOnePerPass()
     {
@@ -121,7 +119,6 @@ public class HostJobsBTests : PluginWorld
         Assert.Contains(" Fish1 (0.00, 29.00, 0.00) stack=3 ", Game.Run("list"));
     }
 
-    // Job 10
     [Fact]
     public void ResetBacksUpTheFilesDeletesThePondsFishAndFeedThenClearsTheCounters()
     {
@@ -162,7 +159,6 @@ public class HostJobsBTests : PluginWorld
         Assert.Equal(2, Fishes().Length);
     }
 
-    // Job 11
     [Fact]
     public void DiagnosticsAreExportedAndInterfaceSettingsAreSaved()
     {
@@ -192,7 +188,6 @@ public class HostJobsBTests : PluginWorld
         Assert.DoesNotContain("[Export pond diagnostic report]", Screen());
     }
 
-    // Job 12
     [Fact]
     public void NearThePondTheHudShowsCountsCapacityAndFoodAndCountChangesAreAnnounced()
     {
@@ -221,7 +216,6 @@ public class HostJobsBTests : PluginWorld
         Assert.DoesNotContain("FISH POND", Screen());
     }
 
-    // Job 13
     [Fact]
     public void LegacyFilesAreCopiedOnceIntoANewWorldAndTheSettingTurnsOff()
     {
@@ -255,7 +249,6 @@ public class HostJobsBTests : PluginWorld
         Assert.Contains("Imported existing pond boundary from server config.", Screen());
     }
 
-    // Job 14
     [Fact]
     public void QuitSavesAndTheNextRunRestoresFeedStockCohortsRegistryAndBreeders()
     {

@@ -9,8 +9,9 @@ using Xunit;
 
 namespace FishFarming.Tests;
 
-/// <summary>Issue 4, jobs 1-7 on a host, driven through PondHost's console lines as a user types them.</summary>
-public class HostJobsATests : PluginWorld
+/// <summary>On a host: feed items, world zone files, the F7 panel, boundary edits, registration, feeding and breeding;
+/// driven through PondHost's console lines as a user types them.</summary>
+public class HostPondSetupFeedingAndBreedingTests : PluginWorld
 {
     const string Feed = "tallavia_ff_balanced_fish_feed";
     string[] Lines(string file) => File.ReadAllLines(Path.Combine(WorldDir, file));
@@ -25,7 +26,6 @@ public class HostJobsATests : PluginWorld
         Run(then);
     }
 
-    // Job 1
     [Fact]
     public void FeedItemsRegisterOnceAndCanBeSpawned()
     {
@@ -44,7 +44,6 @@ public class HostJobsATests : PluginWorld
         Assert.Single(Out.ToString().Split('\n'), l => l.Contains("Registering fish-farming items"));
     }
 
-    // Job 2
     [Fact]
     public void ANewWorldGetsItsOwnDisabledZoneFileAndTheNextRunLoadsIt()
     {
@@ -90,7 +89,6 @@ public class HostJobsATests : PluginWorld
         Assert.Equal(new[] { "X|20", "Y|30", "Z|10" }, Lines("PondZone.txt").Skip(2).Take(3));
     }
 
-    // Job 3
     [Fact]
     public void F7OpensThePanelEveryTabDrawsAndCloseOrF7ClosesIt()
     {
@@ -114,7 +112,6 @@ public class HostJobsATests : PluginWorld
         Assert.DoesNotContain("POND MANAGER", Screen());
     }
 
-    // Job 4
     [Fact]
     public void BoundaryEditsFollowIntoPondZoneTxtAndSurviveARestart()
     {
@@ -155,7 +152,6 @@ public class HostJobsATests : PluginWorld
         Assert.Equal(7, Lines("PondZone.txt").Length);
     }
 
-    // Job 5
     [Fact]
     public void TwoFishInsideThePondAreRegisteredAndActivatedAsBreeders()
     {
@@ -205,7 +201,6 @@ public class HostJobsATests : PluginWorld
         Assert.Contains("No activated breeder species. Two registered live fish are needed.", Screen());
     }
 
-    // Job 6
     [Fact]
     public void FeedDroppedInThePondIsConsumedAfterItSettles()
     {
@@ -256,7 +251,6 @@ public class HostJobsATests : PluginWorld
         Assert.Single(Listed(Feed));
     }
 
-    // Job 7
     [Fact]
     public void AFedPairLaysEggsThatGrowIntoVirtualAdultsOfTheParentsQuality()
     {
